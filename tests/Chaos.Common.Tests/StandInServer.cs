@@ -13,11 +13,11 @@ public sealed class StandInServer : IDisposable
     public StandInServer()
     {
         Root = Directory.CreateTempSubdirectory("chaos-tests-").FullName;
-        Content = Path.Combine(Root, "content");
-        Directory.CreateDirectory(Path.Combine(Content, "client", "Data"));
-        File.WriteAllBytes(Path.Combine(Content, "client", "ChaosC4.exe"), new byte[300_000]);
-        File.WriteAllText(Path.Combine(Content, "client", "Data", "client.dat"), "client data");
-        File.WriteAllText(Path.Combine(Content, "ChaosLauncher.exe"), "launcher");
+        var content = Path.Combine(Root, "content");
+        Directory.CreateDirectory(Path.Combine(content, "client", "Data"));
+        File.WriteAllBytes(Path.Combine(content, "client", "ChaosC4.exe"), new byte[300_000]);
+        File.WriteAllText(Path.Combine(content, "client", "Data", "client.dat"), "client data");
+        File.WriteAllText(Path.Combine(content, "ChaosLauncher.exe"), "launcher");
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -29,7 +29,7 @@ public sealed class StandInServer : IDisposable
             ArgumentList =
             {
                 Path.Combine(AppContext.BaseDirectory, "ChaosSuiteApi.dll"),
-                "--urls", Url, "--ContentFolder", Content, "--ClientVersion", "1.2.3"
+                "--urls", Url, "--ContentFolder", content, "--ClientVersion", "1.2.3"
             }
         })!;
 
@@ -47,8 +47,6 @@ public sealed class StandInServer : IDisposable
     }
 
     public string Root { get; }
-
-    public string Content { get; }
 
     public string Url { get; }
 
