@@ -5,8 +5,6 @@ namespace Chaos.Common.Services;
 
 public static class ChaosLogService
 {
-    private static readonly object Sync = new();
-
     public static void Info(string source, string message)
     {
         Write("INFO", source, message, null);
@@ -35,10 +33,7 @@ public static class ChaosLogService
             line += " | " + exception.ToString().ReplaceLineEndings(" ");
         }
 
-        lock (Sync)
-        {
-            Directory.CreateDirectory(ChaosFolder);
-            File.AppendAllText(Path.Combine(ChaosFolder, "installer.log"), line + Environment.NewLine);
-        }
+        Directory.CreateDirectory(ChaosFolder);
+        File.AppendAllText(Path.Combine(ChaosFolder, "installer.log"), line + Environment.NewLine);
     }
 }
