@@ -230,9 +230,9 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var launcherPath = GameExecutableResolver.Resolve(installPath);
+            var gameExecutablePath = GameExecutableResolver.Resolve(installPath);
 
-            if (string.IsNullOrWhiteSpace(launcherPath))
+            if (string.IsNullOrWhiteSpace(gameExecutablePath))
             {
                 StatusText.Text =
                     "Installation completed, but game executable was not found. " +
